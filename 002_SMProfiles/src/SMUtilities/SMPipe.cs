@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace SMUtilities
+{
+	/// <summary>
+	/// A blocking in-process pipe. Read waits until all the bytes asked for have been written, and
+	/// gives false once the pipe is closed before that. Close ends writing (what was written can
+	/// still be read); _CloseRead ends reading, waking every reader.
+	/// </summary>
+	public class SMPipe
+	{
+		private readonly Queue<byte[]> _chunks = new Queue<byte[]>();
+		private int _headOffset = 0;
+		private long _available = 0;
+		private bool _writeClosed = false;
+		private bool _readClosed = false;
+
+		public bool Write(ref byte[] bytes, int offset, int count)
+		{
+			lock (_chunks) {
+				if (_writeClosed || _readClosed)
+					return false;
+				if (count > 0) {
+					byte[] chunk = new byte[count];
+					Buffer.BlockCopy(bytes, offset, chunk, 0, count);
+					_chunks.Enqueue(chunk);
+					_available += count;
+					Monitor.PulseAll(_chunks);
+				}
+				return true;
+			}
+		}
+
+		public bool Read(ref byte[] bytes, int offset, int count)
+		{
+			lock (_chunks) {
+				while (_available < count && !_writeClosed && !_readClosed)
+					Monitor.Wait(_chunks);
+				if (_readClosed || _available < count)
+					return false;
+				while (count > 0) {
+					byte[] head = _chunks.Peek();
+					int n = Math.Min(count, head.Length - _headOffset);
+					Buffer.BlockCopy(head, _headOffset, bytes, offset, n);
+					offset += n;
+					count -= n;
+					_available -= n;
+					_headOffset += n;
+					if (_headOffset == head.Length) {
+						_chunks.Dequeue();
+						_headOffset = 0;
+					}
+				}
+				return true;
+			}
+		}
+
+		public void Close()
+		{
+			lock (_chunks) {
+				_writeClosed = true;
+				Monitor.PulseAll(_chunks);
+			}
+		}
+
+		public void _CloseRead()
+		{
+			lock (_chunks) {
+				_readClosed = true;
+				_chunks.Clear();
+				_available = 0;
+				_headOffset = 0;
+				Monitor.PulseAll(_chunks);
+			}
+		}
+	}
+}
