@@ -156,7 +156,7 @@ namespace AutoLoader
 			if (this._controlStream == null)
 			{
 				string controlStreamName = String.Format("{0}-ControlStream", this._logDescription);
-				this._controlStream = new ALStream(ALConnectionControlStreamID, controlStreamName, this._connectionStream);
+				this._controlStream = new ALStream(ALConnectionControlStreamID, controlStreamName, this._securityProvider._Stream());
 				this._controlStream.Mode = ALStreamMode.ALStreamModeDirect;
 				
 				SMLogging.Log("{0}: Initializing control stream: {1}", this, this._controlStream);

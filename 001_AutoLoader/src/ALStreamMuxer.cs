@@ -302,6 +302,14 @@ namespace AutoLoader
                     muxHeader.chunkSize);
             }
 
+            // A stream closed on this side (its upstream still open) tells the peer
+            if (!_interrupted && !stream._UpStream.IsClosed)
+            {
+                _underlyingMediumLock.WaitOne();
+                _ServiceDownstream(stream, 0);
+                _underlyingMediumLock.Set();
+            }
+
             SMLogging.LogV("Service thread for {0} is exiting...", id);
         }
 
@@ -519,6 +527,7 @@ namespace AutoLoader
                 // make a new stream & record it in the muxer
                 ret = new ALStream((uint)id, name);
                 _downStreamsByID[(uint)id] = ret;
+                _BeginServicingIncomingStream(ret);
             }
             return ret;
         }
@@ -735,9 +744,8 @@ namespace AutoLoader
                 ALMuxedChunkHeader head = new ALMuxedChunkHeader();
                 head.streamID = streamID;
                 head.command = ALStreamCommands.ALStreamRemoteClose;
-                Byte[] headBuffer = this._MuxHeaderToByteArray(head);
 
-                if (!_WriteToUnderlyingMedium(headBuffer))
+                if (!WriteChunkHeader(head))
                 {
                     SMLogging.Log("VVV X [{0},{1}] failed to close stream",
                         streamID, isDirect ? "d" : "i");

@@ -57,6 +57,11 @@ namespace SMUtilities
 			}
 		}
 
+		/// <summary>
+		/// True once Close was called.
+		/// </summary>
+		public bool IsClosed { get { lock (_chunks) { return _writeClosed; } } }
+
 		public void Close()
 		{
 			lock (_chunks) {
