@@ -23,6 +23,27 @@ namespace SMNativeUtils
 
 	public static partial class SMNativeUtilities
 	{
+		/// <summary>
+		/// Keeps the machine awake until EnableSleep.
+		/// </summary>
+		public static void DisableSleep()
+		{
+			SMNativeLib.Power.PreventSleep();
+		}
+
+		public static void EnableSleep()
+		{
+			SMNativeLib.Power.AllowSleep();
+		}
+
+		/// <summary>
+		/// The local name of the built-in group with this English name.
+		/// </summary>
+		public static string LocalizedNameForGroup(string name)
+		{
+			return SMNativeLib.Accounts.LocalizedNameForGroup(name);
+		}
+
 		public static int GetLastError()
 		{
 			return Marshal.GetLastWin32Error();
