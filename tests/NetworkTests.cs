@@ -87,8 +87,9 @@ namespace Tests
 				f.Session.CloseStream(outgoing);
 				Assert.True(peer.WaitForClosedStream(atPeer._StreamID, 5000));
 				peer.Close();
-				// the session sees the peer go before it is stopped
+				// the session sees the peer go, and republishes (after telling us) before it is stopped
 				Assert.True(f.Interrupted.WaitOne(5000));
+				Thread.Sleep(1000);
 			}
 		}
 	
