@@ -47,8 +47,9 @@ namespace SMArchives
 		{
 			long written = 0;
 			try {
-				var header = new Dictionary<string, object> {
-					{ SMFile.OwnerKey, _owner }, { ContainerKey, _containerPath }, { SMFile.CompressionKey, _compression } };
+				var header = new Dictionary<string, object> { { SMFile.OwnerKey, _owner }, { SMFile.CompressionKey, _compression } };
+				if (_containerPath != null)
+					header[ContainerKey] = _containerPath;
 				if (_extraAttributes != null)
 					foreach (KeyValuePair<string, object> entry in _extraAttributes)
 						header[entry.Key] = entry.Value;
