@@ -41,7 +41,7 @@ namespace Tests
 			Assert.Equal(3, entries.Count);
 			Assert.True(entries["folder"].isDirectory);
 			Assert.False(entries["file.txt"].isDirectory);
-			Assert.Equal(Path.Combine(dir, "file.txt"), entries["file.txt"].fullPath);
+			Assert.Equal(dir + "\\file.txt", entries["file.txt"].fullPath);
 			Assert.True(entries[".hidden"].isHidden);
 			Directory.Delete(dir, true);
 			Assert.ThrowsAny<IOException>(() => new SMFileEnumerator(dir).GetNextFile());

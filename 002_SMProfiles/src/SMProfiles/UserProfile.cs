@@ -138,7 +138,8 @@ namespace SMProfiles
 		/// </summary>
 		public static bool IsUserSystemPath(string home, string path)
 		{
-			string name = Path.GetFileName(path.TrimEnd('\\', '/'));
+			string name = path.TrimEnd('\\', '/');
+			name = name.Substring(name.LastIndexOfAny(new[] { '\\', '/' }) + 1);
 			foreach (string folder in sUserSystemFolders)
 				if (string.Equals(folder, name, StringComparison.OrdinalIgnoreCase))
 					return true;

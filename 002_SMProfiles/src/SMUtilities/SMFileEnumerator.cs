@@ -39,9 +39,11 @@ namespace SMUtilities
 				return null;
 			string entry = _entries.Current;
 			FileAttributes attributes = File.GetAttributes(entry);
+			string name = Path.GetFileName(entry);
 			return new SMEnumeratorFile {
-				name = Path.GetFileName(entry),
-				fullPath = entry,
+				name = name,
+				// joined as Windows paths are, whatever the runtime's own separator
+				fullPath = _path.TrimEnd('\\', '/') + "\\" + name,
 				isDirectory = (attributes & FileAttributes.Directory) != 0,
 				isHidden = (attributes & FileAttributes.Hidden) != 0
 			};
