@@ -6,7 +6,10 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Collections.Generic;
 using Peer;
+using SMSlingShot.Rocks;
+using SMUtilities;
 using SMSlingShot;
 using Xunit;
 
@@ -20,22 +23,19 @@ namespace Tests
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			var server = new ServerSocket(listener, PeerClient.NewCertificate(), false, "test");
 			server.SocketAuthenticatingEvent += (local, remote) => remote != null;
-			server.SocketReceivedFrameEvent += (stream, frame) => {
-				byte[] reply = Encoding.ASCII.GetBytes("got " + Encoding.ASCII.GetString(frame));
-				stream.Write(BitConverter.GetBytes(reply.Length), 0, 4);
-				stream.Write(reply, 0, reply.Length);
-			};
+			server.SocketReceivedFrameEvent += (stream, frame) => Rock.RockWithIncomingData(frame).SendResultOnStream(stream);
 			server.Start();
 			try {
 				var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
 				X509Certificate2 certificate = PeerClient.NewCertificate();
 				var ssl = new SslStream(client.GetStream(), false, (s, c, ch, e) => true, (s, t, l, r, a) => certificate);
 				ssl.AuthenticateAsClient("server", new X509CertificateCollection { certificate }, SslProtocols.Tls12, false);
-				foreach (string text in new[] { "one", "two" }) {
-					byte[] frame = Encoding.ASCII.GetBytes(text);
+				byte[] frame = PListSerialization.SerializeToBytes(new Dictionary<string, object> { { "r", PasscodeRock.ClassRockID() } }, false);
+				for (int i = 0; i < 2; i++) {
 					ssl.Write(BitConverter.GetBytes(frame.Length), 0, 4);
 					ssl.Write(frame, 0, frame.Length);
-					Assert.Equal("got " + text, Encoding.ASCII.GetString(ReadFrame(ssl)));
+					var reply = (Dictionary<string, object>)PListDeserialization.Deserialize(ReadFrame(ssl));
+					Assert.Equal(1L, reply["result"]);
 				}
 			} finally {
 				server.Stop();
