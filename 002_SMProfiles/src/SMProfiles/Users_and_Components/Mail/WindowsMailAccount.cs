@@ -53,7 +53,8 @@ namespace SMProfiles
 			AccountFile file = AccountFile.Load(accountPath);
 			if (file == null)
 				return false;
-			_accountPath = accountPath;
+			// The message store lookup splits the path at backslashes.
+			_accountPath = accountPath.Replace('/', '\\');
 			_files = new LinkedList<SMFile>();
 			accountSource = Source();
 			accountName = (string)file.GetValue("Account Name", null);
