@@ -22,7 +22,8 @@ namespace Tests
 					{ "date", date },
 					{ "data", new byte[] { 1, 2, 3 } },
 					{ "names", new Dictionary<string, string> { { "k", "v" } } },
-					{ "ratio", 0.5 } } } };
+					{ "ratio", 0.5 },
+					{ "absent", null } } } };
 			foreach (bool xml in new[] { false, true }) {
 				var back = (Dictionary<string, object>)PListDeserialization.Deserialize(PListSerialization.SerializeToBytes(rock, xml));
 				Assert.Equal(105L, back["r"]);
@@ -34,6 +35,7 @@ namespace Tests
 				Assert.Equal(new byte[] { 1, 2, 3 }, (byte[])p["data"]);
 				Assert.Equal("v", ((Dictionary<string, object>)p["names"])["k"]);
 				Assert.Equal(0.5, p["ratio"]);
+				Assert.False(p.ContainsKey("absent"));
 			}
 			Assert.Null(PListDeserialization.Deserialize(new byte[] { 1, 2, 3 }));
 		}

@@ -46,7 +46,9 @@ namespace SMSQLite3
 		{
 			if (!System.IO.File.Exists(path))
 				return false;
-			if (sqlite3_open_v2(Encoding.UTF8.GetBytes(path + "\0"), out _db, SQLITE_OPEN_READONLY, IntPtr.Zero) != SQLITE_OK) {
+			// The library takes the platform's own separators.
+			string nativePath = path.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+			if (sqlite3_open_v2(Encoding.UTF8.GetBytes(nativePath + "\0"), out _db, SQLITE_OPEN_READONLY, IntPtr.Zero) != SQLITE_OK) {
 				SMLogging.Log("Can't open SQLite database {0}", path);
 				_db = IntPtr.Zero;
 				return false;

@@ -8,7 +8,8 @@ namespace SMUtilities
 {
 	/// <summary>
 	/// Writes objects as property lists through plist-cil: dictionaries (keys as strings), lists
-	/// and arrays, strings, numbers, booleans, dates and byte arrays.
+	/// and arrays, strings, numbers, booleans, dates and byte arrays. A property list holds no
+	/// null: dictionary entries and array items that are null are left out.
 	/// </summary>
 	public static class PListSerialization
 	{
@@ -44,13 +45,15 @@ namespace SMUtilities
 			if (obj is IDictionary) {
 				NSDictionary dict = new NSDictionary();
 				foreach (DictionaryEntry entry in (IDictionary)obj)
-					dict.Add(entry.Key.ToString(), ToNSObject(entry.Value));
+					if (entry.Value != null)
+						dict.Add(entry.Key.ToString(), ToNSObject(entry.Value));
 				return dict;
 			}
 			if (obj is IEnumerable) {
 				List<NSObject> items = new List<NSObject>();
 				foreach (object item in (IEnumerable)obj)
-					items.Add(ToNSObject(item));
+					if (item != null)
+						items.Add(ToNSObject(item));
 				return new NSArray(items.ToArray());
 			}
 			throw new ArgumentException("Cannot write " + obj.GetType() + " to a property list");
