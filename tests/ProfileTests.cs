@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.Win32;
 using Peer;
 using SMProfiles;
 using SMSlingShot.Rocks;
@@ -84,13 +85,53 @@ namespace Tests
 		}
 
 		[Fact]
-		public void CancelledProfilingAddsNoUsers()
+		public void HiddenAdministratorAndCancelledProfiling()
 		{
+			const string winlogon = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
 			using (var machine = new MachineLayout()) {
+				machine.AddUser("Administrator", true);
 				machine.AddUser("carol", true);
+				try {
+					// The welcome screen hides the built-in administrator, unless it is listed as shown.
+					using (RegistryKey key = Registry.LocalMachine.CreateSubKey(winlogon))
+						key.SetValue("LogonType", 1, RegistryValueKind.DWord);
+					Assert.Equal(new[] { "carol" }, SystemProfiler.GetCurrentProfile().Users.Select(u => u.Shortname));
+					MachineLayout.ResetProfiler();
+					using (RegistryKey key = Registry.LocalMachine.CreateSubKey(winlogon + @"\SpecialAccounts\UserList"))
+						key.SetValue("Administrator", 1, RegistryValueKind.DWord);
+					Assert.Equal(new[] { "Administrator", "carol" }, SystemProfiler.GetCurrentProfile().Users.Select(u => u.Shortname));
+				} finally {
+					Registry.LocalMachine.DeleteSubKeyTree(winlogon, false);
+				}
+
+				MachineLayout.ResetProfiler();
 				SystemProfiler.ProfilingIsCancelled = true;
 				SystemProfiler.Initialize();
 				Assert.Empty(SystemProfiler.GetCurrentProfile().Users);
+			}
+		}
+
+		[Fact]
+		public void ITunesTracksOutsideTheLibraryAreAddedAsSparseFiles()
+		{
+			using (var machine = new MachineLayout()) {
+				string music = machine.C + @"\Music";
+				string elsewhere = machine.File(machine.C + @"\Elsewhere\t.mp3", "track");
+				machine.File(music + @"\iTunes\iTunes Music Library.xml", "<plist version=\"1.0\"><dict><key>Tracks</key><dict>"
+					+ "<key>1</key><dict><key>Location</key><string>" + new Uri(elsewhere.Replace('\\', '/')).AbsoluteUri + "</string><key>Persistent ID</key><string>PID1</string></dict>"
+					+ "<key>2</key><dict><key>Location</key><string>" + new Uri(machine.File("E:/gone.mp3", "x")).AbsoluteUri + "</string><key>Persistent ID</key><string>PID2</string></dict>"
+					+ "</dict></dict></plist>");
+				var component = new Component("Music", music, false);
+				var omit = new List<string>();
+				var drives = new List<string> { machine.C.Substring(0, machine.C.Length - 1).ToLower() };
+				bool cancel = false;
+				component.AddSparseFiles("alice", ref omit, ref drives, ref cancel);
+				var files = component.OrderedFiles.ToList();
+				Assert.Equal(2, files.Count);
+				Assert.Equal("t.mp3", files[0].GetName());
+				Assert.Equal("x-migration://user.alice.meta.file/Music/SparseiTunes.plist", files[1].GetArchivePath());
+				Assert.Equal(5UL + (ulong)files[1].GetFileSize(), (ulong)component.DictionaryRepresentation()["size"]);
+				Assert.Equal(new List<string> { "iTunes" }, component.DictionaryRepresentation()["abandonedSparseFileClients"]);
 			}
 		}
 	}

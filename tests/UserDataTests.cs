@@ -147,6 +147,9 @@ namespace Tests
 				machine.File(machine.Home("fay") + @"\AppData\Local\Microsoft\Windows Calendar\Calendars\Home.ics", "BEGIN:VCALENDAR\r\nEND:VCALENDAR\r\n");
 				var set = Calendars.AllCalendarsForUser("fay", sid).Single();
 				Assert.Equal("calendars from Windows Calendar", set.CalendarSource());
+				// as the profiler wraps it: populated once, its size counted once
+				var component = new BackedComponent("CalendarSet", set.CalendarSource(), set, true);
+				Assert.Equal(32UL, (ulong)component.DictionaryRepresentation()["size"]);
 				bool cancel = false;
 				set.PopulateFiles(ref cancel);
 				Assert.Equal("x-migration://user.fay.calendars.windows calendar/Home.ics", set.Files().Single().GetArchivePath());

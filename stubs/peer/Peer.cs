@@ -50,6 +50,14 @@ namespace Peer
 		/// </summary>
 		public static X509Certificate2 NewCertificate()
 		{
+			return new X509Certificate2(NewPkcs12(), "peer", X509KeyStorageFlags.Exportable);
+		}
+
+		/// <summary>
+		/// A new certificate and key as PKCS#12 bytes, password "peer".
+		/// </summary>
+		public static byte[] NewPkcs12()
+		{
 			SMCertificateData data = SMNativeUtilities.GeneratedCertificate();
 			var cert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(data.X509Bytes);
 			var key = DotNetUtilities.GetRsaKeyPair(data.KeyParams).Private;
@@ -59,7 +67,7 @@ namespace Peer
 			store.SetKeyEntry("key", new AsymmetricKeyEntry(key), new[] { new X509CertificateEntry(cert) });
 			MemoryStream p12 = new MemoryStream();
 			store.Save(p12, "peer".ToCharArray(), new SecureRandom());
-			return new X509Certificate2(p12.ToArray(), "peer", X509KeyStorageFlags.Exportable);
+			return p12.ToArray();
 		}
 
 		/// <summary>

@@ -1,6 +1,8 @@
 // Stand-in for the peer: the command line of the client in Peer.cs.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using AutoLoader;
 using SMUtilities;
@@ -11,7 +13,9 @@ namespace Peer
 	{
 		/// <summary>
 		/// peer HOST PORT ROCK-ID [key=value ...]: pairs, sends the rock with the pairs as its
-		/// payload dictionary (true/false, integers, a|b lists, else strings) and prints the reply.
+		/// payload dictionary (true/false, integers, a|b lists ("a|" for one), else strings) and
+		/// prints the reply.
+		/// The environment variable PEER_CERTIFICATE keeps the peer's certificate in a file.
 		/// </summary>
 		public static int Main(string[] args)
 		{
@@ -19,7 +23,13 @@ namespace Peer
 				Console.Error.WriteLine("usage: peer HOST PORT ROCK-ID [key=value ...]");
 				return 2;
 			}
-			PeerClient peer = new PeerClient(args[0], PeerClient.NewCertificate());
+			// PEER_CERTIFICATE names a PKCS#12 file kept between runs, so this peer stays the one
+			// the server paired with; it is made there the first time.
+			string certificatePath = Environment.GetEnvironmentVariable("PEER_CERTIFICATE");
+			if (certificatePath != null && !File.Exists(certificatePath))
+				File.WriteAllBytes(certificatePath, PeerClient.NewPkcs12());
+			PeerClient peer = new PeerClient(args[0], certificatePath != null
+				? new X509Certificate2(certificatePath, "peer", X509KeyStorageFlags.Exportable) : PeerClient.NewCertificate());
 			if (!peer.Connect(int.Parse(args[1])))
 				return 1;
 			peer.SendCommand(PeerClient.Password, Encoding.UTF8.GetBytes("password"));
@@ -45,7 +55,7 @@ namespace Peer
 			long number;
 			if (text == "true" || text == "false") return text == "true";
 			if (long.TryParse(text, out number)) return number;
-			if (text.Contains("|")) return text.Split('|');
+			if (text.Contains("|")) return text.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 			return text;
 		}
 

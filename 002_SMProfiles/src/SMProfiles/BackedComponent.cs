@@ -57,6 +57,7 @@ namespace SMProfiles
 		private void	_AddFilesFromBackingObject( ref bool cancel )
 		{
 			this._orderedFiles = new LinkedList<SMFile> ();
+			this._filesSize = 0;
 			foreach ( SMFile sFile in this._backing.Files() )
 			{
 				if ( cancel )

@@ -6,8 +6,9 @@ namespace SMUtilities
 {
 	/// <summary>
 	/// A blocking in-process pipe. Read waits until all the bytes asked for have been written, and
-	/// gives false once the pipe is closed before that. Close ends writing (what was written can
-	/// still be read); _CloseRead ends reading, waking every reader.
+	/// gives false once the pipe is closed before that. Close and _CloseRead (the muxer's, when its
+	/// connection ends) both end the pipe: writes fail, waiting readers wake, and what was written
+	/// before can still be read.
 	/// </summary>
 	public class SMPipe
 	{
@@ -38,7 +39,7 @@ namespace SMUtilities
 			lock (_chunks) {
 				while (_available < count && !_writeClosed && !_readClosed)
 					Monitor.Wait(_chunks);
-				if (_readClosed || _available < count)
+				if (_available < count)
 					return false;
 				while (count > 0) {
 					byte[] head = _chunks.Peek();
@@ -74,9 +75,6 @@ namespace SMUtilities
 		{
 			lock (_chunks) {
 				_readClosed = true;
-				_chunks.Clear();
-				_available = 0;
-				_headOffset = 0;
 				Monitor.PulseAll(_chunks);
 			}
 		}
