@@ -41,36 +41,48 @@ namespace Tests
 		}
 
 		[Fact]
-		public void PipeReadBlocksUntilAllBytesAreWrittenAndFailsOnceClosed()
+		public void PipeBlocksEachSideUntilTheOtherAndEndsOnClose()
 		{
 			var pipe = new SMPipe();
-			byte[] got = new byte[6];
-			bool ok = false;
+			byte[] got = new byte[6], first = { 1, 2, 3, 4 }, second = { 9, 5, 6, 9 };
+			bool ok = false, wrote = false;
 			var reader = new Thread(() => { ok = pipe.Read(ref got, 0, 6); });
 			reader.Start();
-			byte[] first = { 1, 2, 3, 4 };
-			pipe.Write(ref first, 0, 4);
+			var writer = new Thread(() => { wrote = pipe.Write(ref first, 0, 4); });
+			writer.Start();
+			// the reader wants six bytes, so neither side is done with four
 			Assert.False(reader.Join(200));
-			byte[] second = { 9, 5, 6, 9 };
-			pipe.Write(ref second, 1, 2);
-			Assert.True(reader.Join(2000));
-			Assert.True(ok);
+			Assert.False(writer.Join(0));
+			Assert.True(pipe.Write(ref second, 1, 2));
+			Assert.True(reader.Join(2000) && writer.Join(2000));
+			Assert.True(ok && wrote);
 			Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, got);
 
-			// What was written before Close is still read; a read past it fails.
-			pipe.Write(ref first, 0, 2);
+			// What was written before Close is still read; a read past it, or a write, fails.
+			writer = new Thread(() => { wrote = pipe.Write(ref first, 0, 2); });
+			writer.Start();
+			Thread.Sleep(100);
 			pipe.Close();
 			byte[] two = new byte[2];
 			Assert.True(pipe.Read(ref two, 0, 2));
+			Assert.True(writer.Join(2000) && wrote);
 			Assert.False(pipe.Read(ref two, 0, 1));
 			Assert.False(pipe.Write(ref first, 0, 1));
 
-			var closedRead = new SMPipe();
-			var blocked = new Thread(() => { ok = closedRead.Read(ref got, 0, 1); });
-			blocked.Start();
+			// Ending the read side wakes a waiting writer and a waiting reader with false.
+			var ended = new SMPipe();
+			writer = new Thread(() => { wrote = ended.Write(ref first, 0, 2); });
+			writer.Start();
 			Thread.Sleep(100);
-			closedRead._CloseRead();
-			Assert.True(blocked.Join(2000));
+			ended._CloseRead();
+			Assert.True(writer.Join(2000));
+			Assert.False(wrote);
+			var waiting = new SMPipe();
+			reader = new Thread(() => { ok = waiting.Read(ref got, 0, 1); });
+			reader.Start();
+			Thread.Sleep(100);
+			waiting._CloseRead();
+			Assert.True(reader.Join(2000));
 			Assert.False(ok);
 		}
 

@@ -90,7 +90,6 @@ namespace System.Management
 	public class ManagementObjectCollection : IEnumerable
 	{
 		internal List<ManagementObject> Objects = new List<ManagementObject>();
-		public int Count { get { return Objects.Count; } }
 		public IEnumerator GetEnumerator() { return Objects.GetEnumerator(); }
 	}
 

@@ -61,20 +61,29 @@ namespace SMBonjour
 			}
 		}
 
+		/// <summary>
+		/// The session may stop publishing from its own thread and from a connection's at once;
+		/// the service is given back once.
+		/// </summary>
 		public void StopPublishing()
 		{
-			if (_service != IntPtr.Zero) {
-				DNSServiceRefDeallocate(_service);
-				_service = IntPtr.Zero;
+			lock (this) {
+				if (_service != IntPtr.Zero) {
+					DNSServiceRefDeallocate(_service);
+					_service = IntPtr.Zero;
+				}
 			}
 		}
 
 		public bool UpdateTXTRecord(Dictionary<string, object> txtRecord)
 		{
 			_txtRecord = TXTRecordData(txtRecord);
-			if (_service == IntPtr.Zero)
-				return false;
-			int error = DNSServiceUpdateRecord(_service, IntPtr.Zero, 0, (ushort)_txtRecord.Length, _txtRecord, 0);
+			int error;
+			lock (this) {
+				if (_service == IntPtr.Zero)
+					return false;
+				error = DNSServiceUpdateRecord(_service, IntPtr.Zero, 0, (ushort)_txtRecord.Length, _txtRecord, 0);
+			}
 			if (error != 0)
 				SMLogging.Log("Bonjour: failed to update the TXT record: error {0}", error);
 			return error == 0;

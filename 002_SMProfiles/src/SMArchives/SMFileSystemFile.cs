@@ -74,15 +74,5 @@ namespace SMArchives
 				_stream = null;
 			}
 		}
-
-		public override FileStream GetFileStream()
-		{
-			return _stream;
-		}
-
-		public override bool SupportsFileStream()
-		{
-			return true;
-		}
 	}
 }

@@ -13,8 +13,6 @@ namespace SMProfiles
 		protected Dictionary<string, List<string>> multiLabelDictionary = new Dictionary<string, List<string>>();
 		protected ContactType contactType = ContactType.Error;
 
-		public ContactType Type { get { return contactType; } }
-
 		public Dictionary<string, object> DictionaryRepresentation()
 		{
 			return new Dictionary<string, object> {

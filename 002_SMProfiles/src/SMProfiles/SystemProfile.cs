@@ -17,7 +17,6 @@ namespace SMProfiles
 		private static readonly string[] sSupportedOutlookVersions = { "11.0", "12.0", "14.0", "15.0", "16.0" };
 
 		public List<UserProfile> Users { get { return _users; } }
-		public List<Component> SystemLibraries { get { return _systemLibraries; } }
 
 		public void AddUser(UserProfile user) { _users.Add(user); }
 		public void AddSystemLibrary(Component component) { _systemLibraries.Add(component); }

@@ -5,8 +5,9 @@ using System.Threading;
 namespace SMUtilities
 {
 	/// <summary>
-	/// A blocking in-process pipe. Read waits until all the bytes asked for have been written, and
-	/// gives false once the pipe is closed before that. Close and _CloseRead (the muxer's, when its
+	/// A blocking in-process pipe. Write waits until its bytes have been read (false when the read
+	/// side ends first); Read waits until all the bytes asked for have been written, and gives false
+	/// once the pipe is closed before that. Close and _CloseRead (the muxer's, when its
 	/// connection ends) both end the pipe: writes fail, waiting readers wake, and what was written
 	/// before can still be read.
 	/// </summary>
@@ -15,6 +16,8 @@ namespace SMUtilities
 		private readonly Queue<byte[]> _chunks = new Queue<byte[]>();
 		private int _headOffset = 0;
 		private long _available = 0;
+		private long _totalWritten = 0;
+		private long _totalRead = 0;
 		private bool _writeClosed = false;
 		private bool _readClosed = false;
 
@@ -30,7 +33,10 @@ namespace SMUtilities
 					_available += count;
 					Monitor.PulseAll(_chunks);
 				}
-				return true;
+				long written = _totalWritten += count;
+				while (_totalRead < written && !_readClosed)
+					Monitor.Wait(_chunks);
+				return _totalRead >= written;
 			}
 		}
 
@@ -48,12 +54,14 @@ namespace SMUtilities
 					offset += n;
 					count -= n;
 					_available -= n;
+					_totalRead += n;
 					_headOffset += n;
 					if (_headOffset == head.Length) {
 						_chunks.Dequeue();
 						_headOffset = 0;
 					}
 				}
+				Monitor.PulseAll(_chunks);
 				return true;
 			}
 		}

@@ -14,7 +14,7 @@ namespace SMProfiles
 	/// A POP3 or IMAP account of Outlook, from the mail profiles in the user's hive; a POP3
 	/// account's messages come from its data file through MAPI.
 	/// </summary>
-	public class SMOutlookMailAccount : WindowsMailAccount
+	public class SMOutlookMailAccount : MailAccount
 	{
 		// The mail account settings of each profile sit under this subkey.
 		private const string AccountsSubkey = "9375CFF0413111d3B88A00104B2A6676";
@@ -23,12 +23,12 @@ namespace SMProfiles
 
 		public SMOutlookMailAccount(string shortname) : base(shortname) { }
 
-		public static new string CriticalConflictName()
+		public static string CriticalConflictName()
 		{
-			return IsRunning("outlook") ? Localizable.OUTLOOK : null;
+			return WindowsMailAccount.IsRunning("outlook") ? Localizable.OUTLOOK : null;
 		}
 
-		public static new string RecommendedConflictName()
+		public static string RecommendedConflictName()
 		{
 			return null;
 		}

@@ -38,7 +38,7 @@ namespace SMProfiles
 			return null;
 		}
 
-		protected static bool IsRunning(string processName)
+		internal static bool IsRunning(string processName)
 		{
 			foreach (Process process in Process.GetProcesses())
 				if (process.ProcessName.ToLower().Equals(processName)) return true;
