@@ -128,8 +128,7 @@ namespace System.Management
 	{
 		// WMI's types for the numeric properties the classes carry; others are strings.
 		static readonly Dictionary<string, Type> sTypes = new Dictionary<string, Type> {
-			{ "DriveType", typeof(UInt32) }, { "Size", typeof(UInt64) }, { "FreeSpace", typeof(UInt64) },
-			{ "SIDType", typeof(Byte) }, { "Disabled", typeof(bool) }, { "LocalAccount", typeof(bool) } };
+			{ "DriveType", typeof(UInt32) }, { "Size", typeof(UInt64) }, { "FreeSpace", typeof(UInt64) } };
 
 		public static List<Dictionary<string, object>> Instances(string className)
 		{

@@ -28,7 +28,7 @@ namespace SMProfiles
 			"Desktop", "Downloads", "IntelGraphicsProfiles", "OneDrive" };
 
 		/// <summary>
-		/// A profile for a Win32_UserAccount; null when it has no name or SID, or is disabled.
+		/// A profile for a Win32_UserAccount; null when it has no name or SID.
 		/// </summary>
 		public static UserProfile ProfileWithObject(ManagementObject userObject, bool isAdministrator)
 		{
@@ -36,10 +36,6 @@ namespace SMProfiles
 				string shortname = (string)userObject["Name"];
 				string sid = (string)userObject["SID"];
 				if (shortname == null || sid == null)
-					return null;
-				object disabled = null;
-				try { disabled = userObject["Disabled"]; } catch (ManagementException) { }
-				if (disabled is bool && (bool)disabled)
 					return null;
 				string fullName = null;
 				try { fullName = (string)userObject["FullName"]; } catch (ManagementException) { }
