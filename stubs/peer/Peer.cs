@@ -248,12 +248,10 @@ namespace Peer
 		{
 			byte[] head = stream.ReadDataOfLength(4);
 			if (head == null) return null;
-			if (Encoding.ASCII.GetString(head) == ArchiveMagic)
+			if (Encoding.ASCII.GetString(head) == SMArchives.ArchiveWriter.Magic)
 				return ReadArchive(stream);
 			return PListDeserialization.Deserialize(stream.ReadDataOfLength(BitConverter.ToInt32(head, 0)));
 		}
-
-		public const string ArchiveMagic = "SMAR";
 
 		/// <summary>
 		/// The archive after its magic: a header, then each file's attributes and bytes, then a
