@@ -12,8 +12,8 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The server as the start joins it, on this machine, with the session certificate seeded (Mono
-	/// can't make one), and peer stand-ins pairing with it over 127.0.0.1.
+	/// The server as the start joins it, on this machine, and peer stand-ins pairing with it over
+	/// 127.0.0.1.
 	/// </summary>
 	public class ServerFixture : IDisposable
 	{
@@ -25,12 +25,6 @@ namespace Tests
 		public ManualResetEvent Unknown = new ManualResetEvent(false);
 		public List<Dictionary<string, object>> Statuses = new List<Dictionary<string, object>>();
 		public List<Rock> Completed = new List<Rock>();
-
-		static ServerFixture()
-		{
-			typeof(ALSSLProvider).GetField("sSessionCert", BindingFlags.NonPublic | BindingFlags.Static)
-				.SetValue(null, PeerClient.NewCertificate());
-		}
 
 		public ServerFixture()
 		{

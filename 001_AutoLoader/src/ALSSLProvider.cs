@@ -207,7 +207,7 @@ namespace AutoLoader
 				CspParameters csp = new CspParameters( 12, "Microsoft RSA SChannel Cryptographic Provider", "SystemMigrationWin" );
 				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider( csp );
 				rsa.ImportParameters( certData.KeyParams );
-				sSessionCert.PrivateKey = rsa;
+				sSessionCert = sSessionCert.CopyWithPrivateKey( rsa );
 			}
 
 			return sSessionCert;
