@@ -618,6 +618,10 @@ namespace AutoLoader
 		{
 			SMLogging.Log("{0}: Destroying...", this);
 			
+			// A peer that is still there gets what the streams were given before anything closes
+			if (this._muxer != null && !this._hasDisconnected)
+				this._muxer._FinishWriting();
+			
 			if (this._controlStream != null)
 			{
 				this._controlStream._Stream.Close();

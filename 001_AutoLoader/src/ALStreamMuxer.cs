@@ -542,6 +542,16 @@ namespace AutoLoader
             stream._DownStream.Close();
         }
         
+        // waits until what was written on each stream has gone out on the medium
+        public void _FinishWriting()
+        {
+            List<ALStream> streams;
+            lock (_upStreamsByID) { streams = new List<ALStream>(_upStreamsByID.Values); }
+            lock (_downStreamsByID) { streams.AddRange(_downStreamsByID.Values); }
+            foreach (ALStream stream in streams)
+                stream._DownStream.WaitUntilHandedOn();
+        }
+
         // kill all streams and deallocate
         public void _SelfDestruct()
         {

@@ -18,6 +18,7 @@ namespace SMUtilities
 		private long _available = 0;
 		private long _totalWritten = 0;
 		private long _totalRead = 0;
+		private long _handedOn = 0;
 		private bool _writeClosed = false;
 		private bool _readClosed = false;
 
@@ -43,6 +44,9 @@ namespace SMUtilities
 		public bool Read(ref byte[] bytes, int offset, int count)
 		{
 			lock (_chunks) {
+				// The reader comes back once it has dealt with what it read before
+				_handedOn = _totalRead;
+				Monitor.PulseAll(_chunks);
 				while (_available < count && !_writeClosed && !_readClosed)
 					Monitor.Wait(_chunks);
 				if (_available < count)
@@ -63,6 +67,18 @@ namespace SMUtilities
 				}
 				Monitor.PulseAll(_chunks);
 				return true;
+			}
+		}
+
+		/// <summary>
+		/// Waits until the reader has come back for more after all that was written, or the pipe
+		/// has ended.
+		/// </summary>
+		public void WaitUntilHandedOn()
+		{
+			lock (_chunks) {
+				while (_handedOn < _totalWritten && !_writeClosed && !_readClosed)
+					Monitor.Wait(_chunks);
 			}
 		}
 
