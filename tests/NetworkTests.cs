@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Authentication;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using AutoLoader;
 using Peer;
 using SMSlingShot;
@@ -123,6 +127,13 @@ namespace Tests
 				Assert.False(f.NewPeer().Connect(f.Port));
 				Assert.Single(f.Passcodes);
 				Assert.False(f.Server.HasEverBeenConnected);
+
+				// A peer without a certificate is refused too, and the server takes the next peer.
+				using (var client = new TcpClient("127.0.0.1", f.Port) { ReceiveTimeout = 10000 })
+				using (var ssl = new SslStream(client.GetStream(), false, (s, c, ch, e) => true))
+					Assert.ThrowsAny<Exception>(() => { ssl.AuthenticateAsClient("AL", null, SslProtocols.Tls, false); ssl.ReadByte(); });
+				f.Accept = true;
+				Assert.True(Task.Run(() => f.Paired()).Wait(60000));
 			}
 		}
 
@@ -158,7 +169,11 @@ namespace Tests
 				var peer = f.NewPeer();
 				Assert.True(peer.Connect(f.Port));
 				peer.SendCommand(PeerClient.Password, null);
+				peer.StartPinging();
 				Assert.False(peer.OpenPayload("not the validation string"));
+				// A length beyond the string's is refused unread; the right string, split, opens it.
+				Assert.False(peer.OpenPayload(null, ulong.MaxValue));
+				Assert.True(peer.OpenPayload());
 			}
 		}
 

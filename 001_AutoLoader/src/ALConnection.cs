@@ -161,8 +161,8 @@ namespace AutoLoader
 				
 				SMLogging.Log("{0}: Initializing control stream: {1}", this, this._controlStream);
 				
-				// EventWaitHandle is used 'cause it can be named and reliably work between parent/child processes
-				this._controlWriteLock = new EventWaitHandle(false, EventResetMode.AutoReset, "Control Stream Write Lock");
+				// Unnamed, so each connection has its own lock
+				this._controlWriteLock = new EventWaitHandle(false, EventResetMode.AutoReset);
 				this._controlWriteLock.Set();
 			}
 			
@@ -230,11 +230,12 @@ namespace AutoLoader
 			
 			this._controlWriteLock.WaitOne();
 			
+			ALStream controlStream = this._controlStream;
 			byte[] packetData = this._ControlPacketToByteArray(packet);
-			retVal = this._controlStream.WriteData(ref packetData, 0, packetData.Length, false);
+			retVal = controlStream != null && controlStream.WriteData(ref packetData, 0, packetData.Length, false);
 			if (retVal == true && packet.commandPayloadSize > 0)
 			{
-				retVal = this._controlStream.WriteData(ref payload, 0, payload.Length, false);
+				retVal = controlStream.WriteData(ref payload, 0, payload.Length, false);
 			}
 			
 			this._controlWriteLock.Set();
@@ -499,19 +500,20 @@ namespace AutoLoader
 			byte[] validationStringLengthBytes;
 			ulong validationStringLength = 0;
 			validationStringLengthBytes = new byte[Marshal.SizeOf(validationStringLength)];
-			acceptedPayloadChannel.GetStream().Read(validationStringLengthBytes, 0, Marshal.SizeOf(validationStringLength));
+			for (int read = 0, bytesRead; read < validationStringLengthBytes.Length && (bytesRead = acceptedPayloadChannel.GetStream().Read(validationStringLengthBytes, read, validationStringLengthBytes.Length - read)) > 0; read += bytesRead) ;
 			validationStringLength = BitConverter.ToUInt64(validationStringLengthBytes, 0);
 			
+			// A length longer than the expected string can't match, so nothing of it is read
 			byte[] validationStringBytes;
-			validationStringBytes = new byte[validationStringLength];
-			acceptedPayloadChannel.GetStream().Read(validationStringBytes, 0, (int)validationStringLength);
+			validationStringBytes = new byte[validationStringLength <= (ulong)this._payloadConnectionValidation.Length ? validationStringLength : 0];
+			for (int read = 0, bytesRead; read < validationStringBytes.Length && (bytesRead = acceptedPayloadChannel.GetStream().Read(validationStringBytes, read, validationStringBytes.Length - read)) > 0; read += bytesRead) ;
 			incomingValidationString = Encoding.UTF8.GetString(validationStringBytes, 0, validationStringBytes.Length);
 			
 			if (this._payloadConnectionValidation.Equals(incomingValidationString) == false)
 			{
 				SMLogging.Log("Failed to validate incoming payload connection.");
 				this._payloadChannelTcpListener.Stop();
-				acceptedPayloadChannel = null;
+				acceptedPayloadChannel.Close();
 				return;
 			}
 			SMLogging.Log("Validated incoming payload connection.");
@@ -522,7 +524,7 @@ namespace AutoLoader
 			{
 				SMLogging.Log("{0}: Payload security provider {1} did not initialize", this, this._payloadSecurityProvider);
 				this._payloadChannelTcpListener.Stop();
-				acceptedPayloadChannel = null;
+				acceptedPayloadChannel.Close();
 				this._payloadSecurityProvider = null;
 				return;
 			}
@@ -536,7 +538,7 @@ namespace AutoLoader
 			{
 				SMLogging.Log("{0}: Payload muxer did not initialize", this);
 				this._payloadChannelTcpListener.Stop();
-				acceptedPayloadChannel = null;
+				acceptedPayloadChannel.Close();
 				this._payloadSecurityProvider = null;
 				this._muxer = null;
 			}

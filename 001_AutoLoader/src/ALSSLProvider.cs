@@ -45,9 +45,9 @@ namespace AutoLoader
 		private static bool __SSL_OP_MICROSOFT_BIG_SSLV3_BUFFER_workaround_enabled = false;
 		
 		// Set before we access the cert purgatory, and revert after our handshake goes COMPLETELY all the way through
-		private EventWaitHandle authorizationLock = new EventWaitHandle( false, EventResetMode.AutoReset, "ALSSLProviderAuthorizationLock" );
+		private EventWaitHandle authorizationLock = new EventWaitHandle( false, EventResetMode.AutoReset );
 		
-		private EventWaitHandle certPurgatoryLock = new EventWaitHandle( false, EventResetMode.AutoReset, "CROverflowWorkaroundLockInstance" );
+		private EventWaitHandle certPurgatoryLock = new EventWaitHandle( false, EventResetMode.AutoReset );
 		
 		//
 		// SSL Methods
@@ -132,7 +132,6 @@ namespace AutoLoader
 			}
 			catch( Exception e ) {
 				SMLogging.Log( "Exception in ValidateRemoteCertificate: {0}", e );
-				this.authorizationLock.Set();
 				return false;
 			}
 			
@@ -267,6 +266,7 @@ namespace AutoLoader
 			if( regkey != null )
 			{
 				object val = regkey.GetValue( "SSLOverflowWorkaroundEnabled" );
+				regkey.Close();
 				int kvalue = (val is int) ? (int)val : 0;
 				if( kvalue == 1)
 				{

@@ -214,8 +214,8 @@ namespace AutoLoader {
 		}
 		
 		/// <summary>
-		/// Only one accept is requested per StartServer, so no further peers are taken until the
-		/// server is started again.
+		/// A new accept is requested only after a peer fails to connect, so no further peers are
+		/// taken while one is active.
 		/// </summary>
 		private void ClientAccepted(IAsyncResult result) {
 			
@@ -241,11 +241,15 @@ namespace AutoLoader {
 				connection.ALConnectionAuthenticationVersionMismatchEvent +=
 				      new ALConnection.ALConnectionAuthenticationVersionMismatchHandler(
 				     session_ALConnectionAuthenticationVersionMismatchEvent);
-				// On failure the session keeps no connection and requests no new accept.
+				// On failure the session keeps no connection and waits for the next peer.
 				if (!connection.StartWithTimeout(_hasEverBeenConnected)) {
 					SMLogging.Log(
 					   "{0}: Failed to start ALConnection!", this);
+					listener.BeginAcceptTcpClient(new AsyncCallback(ClientAccepted), listener);
 					return;
+				} else if (!_networkServerShouldBeUp) {
+					// Stopped while the connection was starting
+					connection.Destroy();
 				} else {
 					_activeConnection = connection;
 					

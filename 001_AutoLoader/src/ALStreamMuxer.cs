@@ -63,6 +63,9 @@ namespace AutoLoader
             public uint streamIDMax;
         }
 
+        // bytes a chunk header takes on the wire: command, stream id and size
+        private const int ALMuxedChunkHeaderSize = 9;
+
         // structure for muxed chunks
         private struct ALMuxedChunkHeader
         {
@@ -104,7 +107,7 @@ namespace AutoLoader
         }
 
         EventWaitHandle _underlyingMediumLock =
-            new EventWaitHandle(false, EventResetMode.AutoReset, "_underlyingMediumLock");
+            new EventWaitHandle(false, EventResetMode.AutoReset);
 
         public ALStreamMuxer(ISecurityProvider securityProvider)
         {
@@ -277,11 +280,11 @@ namespace AutoLoader
                 muxHeader.command = ALStreamCommands.ALStreamDataPacket;
                 muxHeader.chunkSize = chunkSize;
                 muxHeader.streamID = id;
-                this.WriteChunkHeader(muxHeader);
+                Boolean wroteHeader = this.WriteChunkHeader(muxHeader);
                 SMLogging.LogV("VVV V [{0},{1}] wrote mux header: [{2}, {3}]",
                     id, direct ? "d" : "i", muxHeader.streamID, muxHeader.chunkSize);
 
-                if (!_WriteToUnderlyingMedium(body, (int)muxHeader.chunkSize))
+                if (!wroteHeader || !_WriteToUnderlyingMedium(body, (int)muxHeader.chunkSize))
                 {
                     SMLogging.Log("VVV V [{0},{1}] write failed",
                         id, direct ? "d" : "i", chunkSize);
@@ -296,9 +299,9 @@ namespace AutoLoader
                 _underlyingMediumLock.Set();
 
                 stream._AddMuxerOverheadBytes(
-                    (UInt64)Marshal.SizeOf(muxHeader));
+                    (UInt64)ALMuxedChunkHeaderSize);
 
-                stream._AddRawBytesWritten((UInt64)Marshal.SizeOf(muxHeader) +
+                stream._AddRawBytesWritten((UInt64)ALMuxedChunkHeaderSize +
                     muxHeader.chunkSize);
             }
 
@@ -522,7 +525,7 @@ namespace AutoLoader
                     return null;
                 }
 
-                SMLogging.LogV("Reserved new locally-initiated stream %u", id);
+                SMLogging.LogV("Reserved new locally-initiated stream {0}", id);
 
                 // make a new stream & record it in the muxer
                 ret = new ALStream((uint)id, name);
@@ -653,7 +656,7 @@ namespace AutoLoader
                         _downStreamsByID.Remove(streamID);
                 }
 
-                stream._AddMuxerOverheadBytes((UInt64)Marshal.SizeOf(header));
+                stream._AddMuxerOverheadBytes((UInt64)ALMuxedChunkHeaderSize);
                 return;
             }
 
@@ -715,7 +718,7 @@ namespace AutoLoader
                     header.streamID, isDirect ? "d" : "i", numToRead, header.chunkSize);
             }
 
-            stream._AddMuxerOverheadBytes((UInt64)Marshal.SizeOf(header));
+            stream._AddMuxerOverheadBytes((UInt64)ALMuxedChunkHeaderSize);
             stream._AddRawBytesRead(header.chunkSize);
         }
 

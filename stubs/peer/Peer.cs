@@ -175,21 +175,25 @@ namespace Peer
 
 		/// <summary>
 		/// Asks for the payload channel and connects it with the validation string from the RSVP
-		/// (or the one given); false when the muxer doesn't start.
+		/// (or the one given, after the length given), sent in two parts as TCP may deliver it;
+		/// false when the muxer doesn't start.
 		/// </summary>
-		public bool OpenPayload(string validationOverride = null)
+		public bool OpenPayload(string validationOverride = null, ulong lengthOverride = 0)
 		{
+			lock (_events) _rsvp = null;
 			SendCommand(OpenPayloadChannel, null);
 			lock (_events) {
 				while (_rsvp == null && !ControlClosed)
 					Monitor.Wait(_events, 10000);
 			}
 			if (_rsvp == null) return false;
-			TcpClient payload = new TcpClient(_host, (int)(long)_rsvp["Port"]) { ReceiveTimeout = 10000 };
+			TcpClient payload = new TcpClient(_host, (int)(long)_rsvp["Port"]) { ReceiveTimeout = 10000, NoDelay = true };
 			byte[] validation = Encoding.UTF8.GetBytes(validationOverride ?? (string)_rsvp["Validate"]);
-			payload.GetStream().Write(BitConverter.GetBytes((ulong)validation.Length), 0, 8);
-			payload.GetStream().Write(validation, 0, validation.Length);
 			try {
+				payload.GetStream().Write(BitConverter.GetBytes(lengthOverride > 0 ? lengthOverride : (ulong)validation.Length), 0, 8);
+				payload.GetStream().Write(validation, 0, validation.Length / 2);
+				Thread.Sleep(200);
+				payload.GetStream().Write(validation, validation.Length / 2, validation.Length - validation.Length / 2);
 				SslStream ssl = _Secure(payload.GetStream(), false);
 				ALNoSecurityProvider provider = new ALNoSecurityProvider();
 				provider.InitializeSecurityOnStream(ssl, ALSecurityRole.ALSecurityRoleClient);
