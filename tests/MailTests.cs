@@ -153,8 +153,19 @@ namespace Tests
 		{
 			using (var machine = new MachineLayout()) {
 				ResetOutlookExpress();
-				Assert.Empty(MailAccount.MailAccountsForUser("carol", machine.AddUser("carol", false)));
+				string sid = machine.AddUser("carol", false);
+				Assert.Empty(MailAccount.MailAccountsForUser("carol", sid));
 				Assert.Equal(SMProfiles.Resources.Localizable.OUTLOOK_EXPRESS, OutlookExpressAccount.CriticalConflictName());
+
+				// An Outlook Express POP3 account still loads, with no messages
+				using (RegistryKey key = Registry.Users.CreateSubKey(sid + @"\Software\Microsoft\Internet Account Manager\Accounts\00000001")) {
+					key.SetValue("Connection Type", 3, RegistryValueKind.DWord);
+					key.SetValue("POP3 Server", "pop.old.net");
+					key.SetValue("SMTP Email Address", "carol@old.net");
+				}
+				var account = new OutlookExpressAccount("carol");
+				Assert.True(account.InitWithSIDAndAccountNumber(sid, "00000001"));
+				Assert.Empty(Populate(account));
 			}
 		}
 	}

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Peer;
 using SMProfiles;
@@ -100,6 +102,22 @@ namespace Tests
 					using (RegistryKey key = Registry.LocalMachine.CreateSubKey(winlogon + @"\SpecialAccounts\UserList"))
 						key.SetValue("Administrator", 1, RegistryValueKind.DWord);
 					Assert.Equal(new[] { "Administrator", "carol" }, SystemProfiler.GetCurrentProfile().Users.Select(u => u.Shortname));
+
+					// A value of the wrong type fails one profiling; the next one runs.
+					using (RegistryKey key = Registry.LocalMachine.CreateSubKey(winlogon))
+						key.SetValue("LogonType", "1");
+					MachineLayout.ResetProfiler();
+					Assert.Throws<InvalidCastException>(() => SystemProfiler.GetCurrentProfile());
+					Registry.LocalMachine.DeleteSubKeyTree(winlogon, false);
+					Assert.True(Task.Run(() => SystemProfiler.GetCurrentProfile()).Wait(10000));
+
+					// A domain account with a local account's short name is listed beside it.
+					machine.AddUser("dave", false);
+					string wmi = File.ReadAllText(machine.Root + "/wmi.plist"), domain = Environment.MachineName;
+					File.WriteAllText(machine.Root + "/wmi.plist", wmi.Replace("<string>" + domain + "</string><key>Name</key><string>dave<", "<string>CORP</string><key>Name</key><string>carol<")
+						.Replace("Domain=&quot;" + domain + "&quot;,Name=&quot;dave&quot;", "Domain=&quot;CORP&quot;,Name=&quot;carol&quot;"));
+					MachineLayout.ResetProfiler();
+					Assert.Equal(new[] { "Administrator", "carol", "carol" }, SystemProfiler.GetCurrentProfile().Users.Select(u => u.Shortname));
 				} finally {
 					Registry.LocalMachine.DeleteSubKeyTree(winlogon, false);
 				}

@@ -26,12 +26,13 @@ namespace Tests
 			server.SocketReceivedFrameEvent += (stream, frame) => Rock.RockWithIncomingData(frame).SendResultOnStream(stream);
 			server.Start();
 			try {
-				var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+				var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port) { ReceiveTimeout = 10000 };
 				X509Certificate2 certificate = PeerClient.NewCertificate();
 				var ssl = new SslStream(client.GetStream(), false, (s, c, ch, e) => true, (s, t, l, r, a) => certificate);
 				ssl.AuthenticateAsClient("server", new X509CertificateCollection { certificate }, SslProtocols.Tls12, false);
-				byte[] frame = PListSerialization.SerializeToBytes(new Dictionary<string, object> { { "r", PasscodeRock.ClassRockID() } }, false);
-				for (int i = 0; i < 2; i++) {
+				// Each rock's answer is framed the same way.
+				foreach (int rock in new[] { PasscodeRock.ClassRockID(), TestRock.ClassRockID() }) {
+					byte[] frame = PListSerialization.SerializeToBytes(new Dictionary<string, object> { { "r", rock } }, false);
 					ssl.Write(BitConverter.GetBytes(frame.Length), 0, 4);
 					ssl.Write(frame, 0, frame.Length);
 					var reply = (Dictionary<string, object>)PListDeserialization.Deserialize(ReadFrame(ssl));

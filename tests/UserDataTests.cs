@@ -136,6 +136,9 @@ namespace Tests
 				machine.File(firefox + @"\profiles.ini", "[Profile0]\r\nName=one\r\nIsRelative=1\r\nPath=Profiles/abc.default\r\n\r\n[Profile1]\r\nName=two\r\nIsRelative=1\r\nPath=Profiles/abc.default\r\n");
 				var both = Plist(new Bookmarks("erin", sid).Files().Single(f => f.GetArchivePath().EndsWith(SMProfiles.Resources.Localizable.FIREFOXPLIST)));
 				Assert.Equal(new[] { "one", "two" }, Children(both).Select(p => (string)p["Title"]));
+				// One profile without its places database gives no Firefox file.
+				machine.File(firefox + @"\profiles.ini", "[Profile0]\r\nName=gone\r\nIsRelative=1\r\nPath=Profiles/gone\r\n");
+				Assert.DoesNotContain(new Bookmarks("erin", sid).Files(), f => f.GetArchivePath().EndsWith(SMProfiles.Resources.Localizable.FIREFOXPLIST));
 			}
 		}
 
@@ -153,6 +156,17 @@ namespace Tests
 				bool cancel = false;
 				set.PopulateFiles(ref cancel);
 				Assert.Equal("x-migration://user.fay.calendars.windows calendar/Home.ics", set.Files().Single().GetArchivePath());
+
+				// A cancelled or failed population is finished by the next call.
+				string folder = machine.Home("fay") + @"\AppData\Local\Microsoft\Windows Calendar\Calendars";
+				var later = new BackedComponent("CalendarSet", "later", Calendars.AllCalendarsForUser("fay", sid).Single(), false);
+				cancel = true;
+				Assert.Equal(0UL, later.Populate(ref cancel));
+				System.IO.Directory.Move(folder, folder + "2");
+				cancel = false;
+				Assert.ThrowsAny<Exception>(() => later.Populate(ref cancel));
+				System.IO.Directory.Move(folder + "2", folder);
+				Assert.True(System.Threading.Tasks.Task.Run(() => later.Populate(ref cancel) == 32UL).Wait(5000));
 				Assert.Empty(Calendars.AllCalendarsForUser("gus", machine.AddUser("gus", false)));
 			}
 		}

@@ -216,7 +216,8 @@ namespace Peer
 		public ALStream WaitForIncomingStream(int milliseconds)
 		{
 			lock (_events) {
-				if (IncomingStreams.Count == 0) Monitor.Wait(_events, milliseconds);
+				DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+				while (IncomingStreams.Count == 0 && DateTime.Now < end) Monitor.Wait(_events, 100);
 				return IncomingStreams.Count > 0 ? IncomingStreams[0] : null;
 			}
 		}

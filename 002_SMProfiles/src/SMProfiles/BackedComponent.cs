@@ -90,14 +90,20 @@ namespace SMProfiles
 			// prevent Populate from being called multiple times concurrently
 			this._populatedLock.WaitOne ();
 			// Once the flag is set, later calls skip the backing object and only return the stored
-			// size.
-			if (!this._populated)
+			// size; a cancelled population is finished by a later call.
+			try
 			{
-				this._backing.PopulateFiles (ref cancel);
-				this._AddFilesFromBackingObject (ref cancel);
-				this._populated = true;
+				if (!this._populated)
+				{
+					this._backing.PopulateFiles (ref cancel);
+					this._AddFilesFromBackingObject (ref cancel);
+					this._populated = !cancel;
+				}
 			}
-			this._populatedLock.Set ();
+			finally
+			{
+				this._populatedLock.Set ();
+			}
 			return this._filesSize;
 		}
 

@@ -40,6 +40,7 @@ namespace SMProfiles
 			{
 				// Get the path of IE favorite files for the user
 				string userFavorites = (string)userKey.GetValue("Favorites", @"%USERPROFILE%\Favorites", RegistryValueOptions.DoNotExpandEnvironmentNames);
+				userKey.Close();
 				
 				string expandedUserProfile = UserProfile._HomeDirectoryForUser(username, sid);
 				// The value was read unexpanded so that %USERPROFILE% can be pointed at the target
@@ -179,6 +180,7 @@ namespace SMProfiles
 					baseURL = value;
 				}
 			}
+			reader.Close();
 
 			List<object> childNodes = (List<object>)dictionary["Children"];
 			childNodes.Add(CreateBookmarkNode(BookmarkDictionaryType.Url, bookmarkName, baseURL));
@@ -325,8 +327,10 @@ namespace SMProfiles
 				}
 			}
 			
+			// A single profile whose bookmarks can't be read gives no file
 			string firefoxArchiveName = SMFile.EncodedArchiveURLString(shortname, new string[]{"bookmarks"}, Localizable.FIREFOXPLIST);
-			_files.AddLast(new SMPlistFile(PListSerialization.SerializeToBytes(bookmarkDict, true), firefoxArchiveName));
+			if (bookmarkDict != null)
+				_files.AddLast(new SMPlistFile(PListSerialization.SerializeToBytes(bookmarkDict, true), firefoxArchiveName));
 		}
 	
 		private Dictionary<string, object> FirefoxBookmarksForProfile(string profileName, string path)

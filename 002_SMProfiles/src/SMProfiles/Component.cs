@@ -273,7 +273,7 @@ namespace SMProfiles
                                 string lowerDriveLetter = localPath.Substring(0, colonIndex).ToLower();
                                 if (!lowerValidDiskDrives.Contains(lowerDriveLetter)) {
                                     if (_abandonedSparseFileClients == null) _abandonedSparseFileClients = new List<string>();
-                                    _abandonedSparseFileClients.Add("iTunes");
+                                    if (!_abandonedSparseFileClients.Contains("iTunes")) _abandonedSparseFileClients.Add("iTunes");
                                     continue;
                                 }
                             

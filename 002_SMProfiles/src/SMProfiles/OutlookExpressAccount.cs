@@ -127,8 +127,8 @@ namespace SMProfiles
             if (sVendedOLOEAddresses == null) sVendedOLOEAddresses = new List<string>();
             if (!sVendedOLOEAddresses.Contains(EmailAddress())) sVendedOLOEAddresses.Add(EmailAddress());
 
-            // Get the default inbox and outbox.
-            if (accountType == MailAccountType.POP3)
+            // Get the default inbox and outbox, when the store opens.
+            if (accountType == MailAccountType.POP3 && OEManager.SharedManager() != null)
             {
                 OEManager manager = OEManager.SharedManager();
                 manager.MapDefaultFolderNames();

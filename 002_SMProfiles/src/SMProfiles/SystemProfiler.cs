@@ -214,9 +214,8 @@ namespace SMProfiles
         {
             foreach (String excludePath in sSystemExclusionPaths)
             {
-                // The comparison is exact and case-sensitive, so a path in different case from its
-                // exclusion entry is not excluded.
-                if (path.Equals(excludePath)) return true;
+                // The comparison ignores case, as Windows paths do.
+                if (path.Equals(excludePath, StringComparison.OrdinalIgnoreCase)) return true;
 
                 // exclude anything beneath an excluded path
 
@@ -224,7 +223,7 @@ namespace SMProfiles
                 {
                     // Adding the separator before matching means a sibling such as "C:\Windows2"
                     // is not taken to be under "C:\Windows".
-                    if (path.StartsWith(excludePath + "\\")) return true;
+                    if (path.StartsWith(excludePath + "\\", StringComparison.OrdinalIgnoreCase)) return true;
                 }
             }
             return false;
@@ -282,14 +281,23 @@ namespace SMProfiles
                 return sSystemProfile;
             }
             // The profile is assigned before it is filled, so if _ProfileSystem returns early on
-            // cancel, later calls still get this partly filled object from the cache.
+            // cancel, later calls still get this partly filled object from the cache; if it
+            // throws, the next caller profiles anew.
             sSystemProfile = new SystemProfile();
 
-            // If this throws, the handle is never Set again and every later caller of
-            // GetCurrentProfile waits indefinitely.
-            _ProfileSystem(ref cancel);
-
-            sSystemProfileLock.Set();
+            try
+            {
+                _ProfileSystem(ref cancel);
+            }
+            catch
+            {
+                sSystemProfile = null;
+                throw;
+            }
+            finally
+            {
+                sSystemProfileLock.Set();
+            }
 
             return sSystemProfile;
         }
@@ -365,10 +373,8 @@ namespace SMProfiles
                         continue;
                     }
 
-                    // Dictionary.Add throws on a duplicate short name; the SID check above
-                    // prevents the same account twice, but two different SIDs with one short name
-                    // would still throw here.
-                    if (profile.HomeDirectory != null) sHomeDirectoryMap.Add(profile.Shortname, profile.HomeDirectory);
+                    // Two different SIDs with one short name keep the later home directory.
+                    if (profile.HomeDirectory != null) sHomeDirectoryMap[profile.Shortname] = profile.HomeDirectory;
                 }
             }
 
@@ -400,10 +406,7 @@ namespace SMProfiles
                     if (administratorProfile != null && users.Count > 1 && !administratorProfile.IsForcedVisible())
                     {
                         users.Remove(administratorProfile);
-                        // The map key is the literal lower-case name, while entries are added
-                        // under profile.Shortname; the remove only takes effect when the short
-                        // name is exactly "administrator".
-                        sHomeDirectoryMap.Remove("administrator");
+                        sHomeDirectoryMap.Remove(administratorProfile.Shortname);
                     }
                 }
             }
@@ -431,7 +434,7 @@ namespace SMProfiles
                         continue;
                     }
 
-                    if (profile.HomeDirectory != null) sHomeDirectoryMap.Add(profile.Shortname, profile.HomeDirectory);
+                    if (profile.HomeDirectory != null) sHomeDirectoryMap[profile.Shortname] = profile.HomeDirectory;
                 }
             }
 
@@ -920,19 +923,23 @@ namespace SMProfiles
         // Checks for privilege escalation
         public static bool IsElevated()
         {
-            WindowsIdentity identity = WindowsIdentity.GetCurrent();
-            WindowsPrincipal principal = new WindowsPrincipal(identity);
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+            {
+                WindowsPrincipal principal = new WindowsPrincipal(identity);
 
-            return principal.IsInRole(WindowsBuiltInRole.Administrator);
+                return principal.IsInRole(WindowsBuiltInRole.Administrator);
+            }
         }
 
         // checks for identity of process owner versus a given sid
         public static bool IsProcessOwner(String sid)
         {
-            WindowsIdentity identity = WindowsIdentity.GetCurrent();
-            bool result = identity.User.Value.Equals(sid);
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+            {
+                bool result = identity.User.Value.Equals(sid);
 
-            return result;
+                return result;
+            }
         }
     }
 }

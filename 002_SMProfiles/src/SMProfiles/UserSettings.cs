@@ -154,6 +154,8 @@ namespace SMProfiles
                 }
             }
 
+            key.Close();
+
             // shortname is set only here, after loading, and Attributes uses it for RootURL.
             // Attributes should therefore not be called before this method succeeds.
             this.shortname = shortname;
@@ -242,12 +244,12 @@ namespace SMProfiles
             String isTiled = (String)desktopKey.GetValue("TileWallPaper", "0");
 
             // Apparently wallpaper can be none, so let's exit
-            if (pictureResult == null) return;
+            if (pictureResult == null) { desktopKey.Close(); return; }
 
             pictureResult = pictureResult.ToLower();
 
             // In Windows 7, the actual wallpaper gets moved and copied here
-            if (Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 1 && pictureResult.Contains(@"\roaming\microsoft\windows\themes\transcodedwallpaper.jpg"))
+            if (Environment.OSVersion.Version >= new Version(6, 1) && pictureResult.Contains(@"\roaming\microsoft\windows\themes\transcodedwallpaper.jpg"))
             {
                 desktopKey.Close();
                 desktopKey = sidKey.OpenSubKey("Software\\Microsoft\\Internet Explorer\\Desktop\\General");
@@ -258,7 +260,7 @@ namespace SMProfiles
             }
 
             // Exit early if the user is just using builtin wallpaper
-            if (pictureResult.Equals("") || pictureResult.StartsWith(Environment.ExpandEnvironmentVariables("%windir%").ToLower()) || pictureResult.StartsWith(Environment.ExpandEnvironmentVariables("%ProgramFiles%").ToLower()) || pictureResult.StartsWith(Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%").ToLower()) || Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 1 && pictureResult.Contains(@"users\public\pictures\sample pictures"))
+            if (pictureResult.Equals("") || pictureResult.StartsWith(Environment.ExpandEnvironmentVariables("%windir%").ToLower()) || pictureResult.StartsWith(Environment.ExpandEnvironmentVariables("%ProgramFiles%").ToLower()) || pictureResult.StartsWith(Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%").ToLower()) || Environment.OSVersion.Version >= new Version(6, 1) && pictureResult.Contains(@"users\public\pictures\sample pictures"))
             {
                 desktopKey.Close();
                 return;
@@ -308,7 +310,7 @@ namespace SMProfiles
             this.numberDecimal = (String)internationalSubKey.GetValue("sDecimal", ".");
             this.numberSeperator = (String)internationalSubKey.GetValue("sThousand", ",");
             this.currencyDecimal = (String)internationalSubKey.GetValue("sMonDecimalSep", ".");
-            this.currencySeperator = (String)internationalSubKey.GetValue("sMonThousandSep", ".");
+            this.currencySeperator = (String)internationalSubKey.GetValue("sMonThousandSep", ",");
             this.mediumTimeFormat = (String)internationalSubKey.GetValue("sTimeFormat", "h:mm:ss tt");
             this.timeSeperator = (String)internationalSubKey.GetValue("sTime", ":");
             this.amWording = (String)internationalSubKey.GetValue("s1159", "AM");
@@ -364,7 +366,7 @@ namespace SMProfiles
             RegistryKey internationalSubKey = sidKey.OpenSubKey("Control Panel\\International");
             if (internationalSubKey != null)
             {
-                if (RegistryValueKind.String == internationalSubKey.GetValueKind("sLanguage"))
+                if (internationalSubKey.GetValue("sLanguage") != null && RegistryValueKind.String == internationalSubKey.GetValueKind("sLanguage"))
                 {
                     // We could use a simple HashMap here but instead we store LibC equivalent lists, and search within them
                     // this will allow us to easily add languages with minimal effort if the need arises.
@@ -378,6 +380,7 @@ namespace SMProfiles
                             this.languageName = sLanguageStringMapping[possibleLanguages];
                             // A match returns here and skips the PreferredUILanguages fallback
                             // below.
+                            internationalSubKey.Close();
                             return;
                         }
                     }
@@ -439,6 +442,7 @@ namespace SMProfiles
                     if (bcp47 != null)
                         this.keyboardLayouts.Add(bcp47);
                 }
+                kbLayoutKey.Close();
             }
         }
 
@@ -526,6 +530,7 @@ namespace SMProfiles
                     else if (s.Equals("narrator", StringComparison.CurrentCultureIgnoreCase))
                         this.voiceOverIsActive = true;
                 }
+                accesibilitySubKey.Close();
             }
 
             this.highContrastIsActive = SMNativeUtils.SMNativeUtilities.IsHighContrastEnabled(isLoggedInUserOrProcessOwner, sid);
@@ -537,6 +542,7 @@ namespace SMProfiles
                 // the screen flash.
                 if((Convert.ToInt32(sentryFlags) & 1) != 0)
                     this.flashScreenForAlertSound = true;
+                soundSentrySubKey.Close();
             }
         }
 
@@ -553,13 +559,17 @@ namespace SMProfiles
             // or empty defaults.
             Int32 isParentalControlsOn = Convert.ToInt32(parentalControlsKey.GetValue("Parental Controls On", 0));
             if (isParentalControlsOn == 0)
+            {
+                parentalControlsKey.Close();
                 return;
+            }
 
             // Woo Parental Controls are enabled!
             this.parentalControlsEnabled = true;
 
             // Check and load protected content facitors
             RegistryKey webParentalControlsKey = parentalControlsKey.OpenSubKey("Web");
+            parentalControlsKey.Close();
             if (webParentalControlsKey == null)
                 return;
 
@@ -577,6 +587,7 @@ namespace SMProfiles
 
             // The overrides key where they store their whitelist/blacklist sites
             RegistryKey webFilterOverridesKey = webParentalControlsKey.OpenSubKey("Overrides");
+            webParentalControlsKey.Close();
             if (webFilterOverridesKey == null)
                 return;
 
@@ -593,6 +604,7 @@ namespace SMProfiles
                 else
                     SMLogging.Log("Found unknown value in parental control white / blacklist: {0}", isWhiteListedSite);
             }
+            webFilterOverridesKey.Close();
         }
         #endregion
 

@@ -39,7 +39,7 @@ namespace SMSlingShot {
             this.socketName = socketName;     
         }
         
-        EventWaitHandle certPurgatoryLock = new EventWaitHandle(false, EventResetMode.AutoReset, "CROverflowWorkaroundLockInstance");
+        EventWaitHandle certPurgatoryLock = new EventWaitHandle(false, EventResetMode.AutoReset);
         
         private string socketName;
         
@@ -110,7 +110,7 @@ namespace SMSlingShot {
                 
                 __SSL_OP_MICROSOFT_BIG_SSLV3_BUFFER_enable();
 
-                currentStream.BeginAuthenticateAsServer(localCertificate, true, SslProtocols.Ssl3, false, new AsyncCallback(ClientAuthorized), currentStream);
+                currentStream.BeginAuthenticateAsServer(localCertificate, true, SslProtocols.Tls12, true, new AsyncCallback(ClientAuthorized), currentStream);
                 SMLogging.LogV("{0}: Authenticating...", socketName);
             }
             catch (Exception e)

@@ -142,7 +142,7 @@ namespace SMSlingShot.Rocks
 		public static int ClassRockID()
 		{return 102;}
 		public override int RockID()
-		{return ComponentRequestRock.ClassRockID();}
+		{return ClassRockID();}
 
         public override bool ReturnsData()
         {return !_cancel;}

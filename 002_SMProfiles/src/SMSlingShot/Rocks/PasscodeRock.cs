@@ -10,7 +10,7 @@ namespace SMSlingShot.Rocks
 	public class PasscodeRock : Rock
 	{
 		public static int ClassRockID()	{ return 23; }
-		public override int RockID()	{ return SystemInfoRock.ClassRockID(); }
+		public override int RockID()	{ return ClassRockID(); }
 
 		/// <summary>
 		/// The payload is ignored, so every instance sends the same result.
@@ -39,8 +39,8 @@ namespace SMSlingShot.Rocks
 			// Frame is a 4-byte length in host byte order, then the plist bytes. The return value
 			// leaves out the prefix: a 40-byte plist writes 44 bytes and returns 40.
 			byte[] unsignedSignedResultLen = BitConverter.GetBytes(serializedResultToSend.Length);
-			stream.WriteData(ref unsignedSignedResultLen );
-			stream.WriteData(ref serializedResultToSend);
+			if (!stream.WriteData(ref unsignedSignedResultLen ) || !stream.WriteData(ref serializedResultToSend))
+				return -1;
 			return serializedResultToSend.Length;
 		}
 

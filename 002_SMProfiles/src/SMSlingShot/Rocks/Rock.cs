@@ -157,6 +157,8 @@ namespace SMSlingShot.Rocks
             byte[] resultBytes = SerializedResult();
 
             try {
+                // The same 4-byte length prefix as on an ALStream
+                stream.Write(BitConverter.GetBytes((uint)resultBytes.Length), 0, 4);
                 stream.Write(resultBytes, 0, (Int32)resultBytes.Length);
             }
             catch (Exception e) {
