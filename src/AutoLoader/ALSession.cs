@@ -18,7 +18,7 @@ namespace AutoLoader {
 	public class ALSession {
 		#region Events
 		public delegate bool
-		ALSessionShouldAcceptPeerCertificatesHandler(ALSession sslProvider,
+		ALSessionShouldAcceptPeerCertificatesHandler(ALSession session,
 													 X509Certificate[] localCertificates,
 													 X509Certificate[] peerCertificates);
 		public event ALSessionShouldAcceptPeerCertificatesHandler
@@ -286,7 +286,7 @@ namespace AutoLoader {
 				}
 			}
 		}
-		#endregion oo
+		#endregion
 		
 		
 		#region Stream Stuff
@@ -313,7 +313,7 @@ namespace AutoLoader {
 			_activeConnection.CloseStream(stream);
 		}
 		
-		#endregion oo
+		#endregion
 		
 		#region Event Handlers
 		
@@ -368,7 +368,7 @@ namespace AutoLoader {
 					"ALSession has no authentication version mismatch observers");
 		}
 		
-		#endregion oo
+		#endregion
 
 		#region Fields
 

@@ -9,7 +9,7 @@ namespace AutoLoader
 	/// </summary>
 	public abstract class ISecurityProvider
 	{
-		public abstract bool InitializeSecurityOnStream( Stream thing, ALSecurityRole role );
+		public abstract bool InitializeSecurityOnStream( Stream stream, ALSecurityRole role );
 		public abstract bool ReadData( ref Byte[] bytes, int length );
 		public abstract bool WriteData( ref Byte[] bytes );
 		public abstract bool WriteData( ref Byte[] bytes, int length );

@@ -41,11 +41,11 @@ namespace SMProfiles
 
 			// Nothing ever sets this flag, so population started from the constructor cannot be
 			// cancelled.
-			bool meaninglessBool = false;
+			bool neverCancelled = false;
 			if ( prepopulate )
 			{
-				Populate( ref meaninglessBool );
-				this._AddFilesFromBackingObject( ref meaninglessBool );
+				Populate( ref neverCancelled );
+				this._AddFilesFromBackingObject( ref neverCancelled );
 			}
 		}
 

@@ -214,13 +214,13 @@ namespace SMProfiles
 				String shortname,
 				String sid)
 		{
-			String macBasepath = WindowsMailAccount.GetBasepathForShortnameAndSid(shortname, sid);
+			String basePath = WindowsMailAccount.GetBasepathForShortnameAndSid(shortname, sid);
 			LinkedList<MailAccount> mailAccounts = new LinkedList<MailAccount>();
 			
-			if (!Directory.Exists(macBasepath))
+			if (!Directory.Exists(basePath))
 				return null;
 			
-			String[] subdirs = Directory.GetDirectories(macBasepath);
+			String[] subdirs = Directory.GetDirectories(basePath);
 			foreach (String subdir in subdirs)
 			{
 				// We know all of these are not locations for accounts
@@ -244,7 +244,7 @@ namespace SMProfiles
 			
 			// "Local Folders" is skipped in the loop above and read here, so its accounts always
 			// come after the per-account folders.
-			String localFoldersDir = macBasepath + @"\Local Folders";
+			String localFoldersDir = basePath + @"\Local Folders";
 			
 			if (Directory.Exists(localFoldersDir))
 			{
@@ -318,9 +318,9 @@ namespace SMProfiles
 			foreach (var subDir in subDirs)
 			{
 				var items = subDir.Split('\\');
-				var firstComponent = items[items.Length-1];
+				var lastComponent = items[items.Length-1];
 				
-				if (!Others.ArrayContains(extraDirs, firstComponent))
+				if (!Others.ArrayContains(extraDirs, lastComponent))
 				{
 					String[] subdirAccounts = Directory.GetFiles(subDir, "*.oeaccount");
 					foreach (String accountPath in subdirAccounts)
@@ -644,10 +644,10 @@ namespace SMProfiles
 				return true;
 			}
 			
-			var esddb = new ESEWrapper(databasePath);
+			var eseDatabase = new ESEWrapper(databasePath);
 			
 			var buffSize = 8192;
-			if (!File.Exists(databasePath) || !esddb.Initialize(buffSize))
+			if (!File.Exists(databasePath) || !eseDatabase.Initialize(buffSize))
 			{
 				SMLogging.Log("Unable to load '{0}', message attributes will be unavailable", databasePath);
 				return false;
@@ -660,18 +660,18 @@ namespace SMProfiles
 			// Maps table name to column id and a {name, encoding} pair for ESEWrapper. Column 267
 			// holds the UIDL and column 272 the owning account file. The ids are matched again in
 			// the row loop below, so the two places must agree.
-			foreach (var messageType in sMessagestoreTableNameToColumnInfo.Keys)
+			foreach (var tableName in sMessagestoreTableNameToColumnInfo.Keys)
 			{
-				if (!esddb.OpenTable(messageType)) 
+				if (!eseDatabase.OpenTable(tableName)) 
 				{
-					SMLogging.Log("Unable to load {0} table from '{1}', message attributes will be unavailable", messageType, databasePath);
+					SMLogging.Log("Unable to load {0} table from '{1}', message attributes will be unavailable", tableName, databasePath);
 					continue;
 				}
 				
 				LinkedList<ESEValue> values = null;
 				// ValuesAtCurrent reads one row. Both AdvanceColumn and this call can end the
 				// loop, and a false from either ends the table.
-				while (esddb.ValuesAtCurrent(ref values, sMessagestoreTableNameToColumnInfo[messageType]))
+				while (eseDatabase.ValuesAtCurrent(ref values, sMessagestoreTableNameToColumnInfo[tableName]))
 				{
 					if (values != null)
 					{
@@ -695,7 +695,7 @@ namespace SMProfiles
 					}
 					
 					// Scoot along to the next row (or don't)
-					if (!esddb.AdvanceColumn()) 
+					if (!eseDatabase.AdvanceColumn()) 
 						break;
 					
 					// Reset so a row that yields no values is skipped, not mistaken for the
@@ -703,10 +703,10 @@ namespace SMProfiles
 					values = null;
 				}
 				
-				esddb.CloseTable();
+				eseDatabase.CloseTable();
 			}
 			
-			esddb.Uninitialize();
+			eseDatabase.Uninitialize();
 			
 			if (sMessageAttributesByFilePath[databasePath].ContainsKey(lastComponent))
 				outUidls = sMessageAttributesByFilePath[databasePath][lastComponent];

@@ -125,7 +125,7 @@ namespace SMProfiles
             wlmFiles = Directory.GetFiles(subDir, "*.eml");
             // Mapping the same folder name twice throws ArgumentException.
             wlmEmailMap.Add(folderName, new LinkedList<WLMessage>());
-            foreach (String foo in wlmFiles)
+            foreach (String messagePath in wlmFiles)
             {
                 // Cancel is checked only between files. Once it is set, later folders still get an
                 // empty entry.
@@ -136,22 +136,22 @@ namespace SMProfiles
                     // For example, "Inbox/Work" becomes "Inbox/Work.mbox/Messages".
                     String newFolderName = folderName + ".mbox";
                     String newFolderPath = newFolderName + "/Messages";
-                    WLMessage msg = new WLMessage(foo, newFolderPath);
+                    WLMessage msg = new WLMessage(messagePath, newFolderPath);
                     wlmEmailMap[folderName].AddLast(msg);
                 }
                 catch (Exception e)
                 {
-                    SMUtilities.SMLogging.Log("WLMCache unable to map file {0}/{1}: {2}", folderName, foo, e);
+                    SMUtilities.SMLogging.Log("WLMCache unable to map file {0}/{1}: {2}", folderName, messagePath, e);
                 }
             }
             String[] dirs = Directory.GetDirectories(subDir);
-            foreach (String foo in dirs)
+            foreach (String subfolder in dirs)
             {
                 try
                 {
                     // A subfolder that throws, for example on access denied, is skipped without
                     // logging, and its siblings still run.
-                    MapFilesAtPathWithRole(foo, folderName + "/" + Path.GetFileName(foo), folderRole, ref cancel);
+                    MapFilesAtPathWithRole(subfolder, folderName + "/" + Path.GetFileName(subfolder), folderRole, ref cancel);
                 }
                 catch {}
             }

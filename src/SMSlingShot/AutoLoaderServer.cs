@@ -88,7 +88,7 @@ namespace SMSlingShot
         /// Returns true only when the passcode from the first local and first peer certificate
         /// matches the one the user accepted; both arrays must hold at least one certificate.
         /// </summary>
-        bool server_ALSessionShouldAcceptPeerCertificatesEvent(ALSession sslProvider, X509Certificate[] localCertificates, X509Certificate[] peerCertificates)
+        bool server_ALSessionShouldAcceptPeerCertificatesEvent(ALSession session, X509Certificate[] localCertificates, X509Certificate[] peerCertificates)
         {
             bool returnValue = false;
             

@@ -292,16 +292,16 @@ namespace SMSlingShot {
                 userAuthRootStore.Certificates.CopyTo(sJustUserCerts, 0);
             }
             
-            // Filter user certs: remove commonPolicies.
+            // Filter user certs: remove the machine certs.
             if (sMachineCerts != null && sJustUserCerts != null) {
-                X509Certificate2Collection commonPolicies = new X509Certificate2Collection(sMachineCerts);
-                X509Certificate2Collection justPolicies = new X509Certificate2Collection(sJustUserCerts);
+                X509Certificate2Collection machineCollection = new X509Certificate2Collection(sMachineCerts);
+                X509Certificate2Collection userCollection = new X509Certificate2Collection(sJustUserCerts);
 
-                justPolicies.RemoveRange(commonPolicies);
-                X509Certificate2[] temp = new X509Certificate2[justPolicies.Count];
-                justPolicies.CopyTo(temp, 0);
+                userCollection.RemoveRange(machineCollection);
+                X509Certificate2[] userOnlyCerts = new X509Certificate2[userCollection.Count];
+                userCollection.CopyTo(userOnlyCerts, 0);
                 
-                sJustUserCerts = temp;
+                sJustUserCerts = userOnlyCerts;
             }
             
             int machinePostHeaderSize = 0;

@@ -38,16 +38,16 @@ namespace SMSlingShot.Rocks
 		{
 			// Frame is a 4-byte length in host byte order, then the plist bytes. The return value
 			// leaves out the prefix: a 40-byte plist writes 44 bytes and returns 40.
-			byte[] unsignedSignedResultLen = BitConverter.GetBytes(serializedResultToSend.Length);
-			if (!stream.WriteData(ref unsignedSignedResultLen ) || !stream.WriteData(ref serializedResultToSend))
+			byte[] resultLength = BitConverter.GetBytes(serializedResultToSend.Length);
+			if (!stream.WriteData(ref resultLength ) || !stream.WriteData(ref serializedResultToSend))
 				return -1;
 			return serializedResultToSend.Length;
 		}
 
 		private long	_SendResultOnNETStream(Stream stream, byte[] serializedResultToSend)
 		{
-			byte[] unsignedSignedResultLen = BitConverter.GetBytes(serializedResultToSend.Length);
-			stream.Write (unsignedSignedResultLen, 0, unsignedSignedResultLen.Length);
+			byte[] resultLength = BitConverter.GetBytes(serializedResultToSend.Length);
+			stream.Write (resultLength, 0, resultLength.Length);
 			stream.Write (serializedResultToSend, 0, serializedResultToSend.Length);
 			return serializedResultToSend.Length;
 		}
