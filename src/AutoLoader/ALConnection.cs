@@ -382,7 +382,6 @@ namespace AutoLoader
 			byte[] payloadData = null;
 			if (packet.commandPayloadSize > 0)
 			{
-				payloadData = new byte[packet.commandPayloadSize];
 				payloadData = this._controlStream.ReadDataOfLength((int)packet.commandPayloadSize);
 				if (payloadData == null || payloadData.Length == 0)
 				{

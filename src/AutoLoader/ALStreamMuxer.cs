@@ -212,17 +212,16 @@ namespace AutoLoader
         // writes an entire header to _socket
         private Boolean WriteChunkHeader(ALMuxedChunkHeader header)
         {
-            ALMuxedChunkHeader Header = header;      // copy so we can modify
-            Header.streamID =
-                (uint)IPAddress.HostToNetworkOrder((int)Header.streamID);
-            Header.chunkSize =
-                (uint)IPAddress.HostToNetworkOrder((int)Header.chunkSize);
+            header.streamID =
+                (uint)IPAddress.HostToNetworkOrder((int)header.streamID);
+            header.chunkSize =
+                (uint)IPAddress.HostToNetworkOrder((int)header.chunkSize);
 
             Boolean ret = true;
             Byte[] typeBuf, idBuf, sizeBuf;
-            typeBuf = new Byte[] { (Byte)(sbyte)Header.command };
-            idBuf = BitConverter.GetBytes(Header.streamID);
-            sizeBuf = BitConverter.GetBytes(Header.chunkSize);
+            typeBuf = new Byte[] { (Byte)(sbyte)header.command };
+            idBuf = BitConverter.GetBytes(header.streamID);
+            sizeBuf = BitConverter.GetBytes(header.chunkSize);
 
             ret = _securityProvider.WriteData(ref typeBuf, typeBuf.Length);
             if (ret) ret = _securityProvider.WriteData(ref idBuf, idBuf.Length);
@@ -299,7 +298,7 @@ namespace AutoLoader
                 _underlyingMediumLock.Set();
 
                 stream._AddMuxerOverheadBytes(
-                    (UInt64)ALMuxedChunkHeaderSize);
+                    ALMuxedChunkHeaderSize);
 
                 stream._AddRawBytesWritten((UInt64)ALMuxedChunkHeaderSize +
                     muxHeader.chunkSize);
@@ -656,7 +655,7 @@ namespace AutoLoader
                         _downStreamsByID.Remove(streamID);
                 }
 
-                stream._AddMuxerOverheadBytes((UInt64)ALMuxedChunkHeaderSize);
+                stream._AddMuxerOverheadBytes(ALMuxedChunkHeaderSize);
                 return;
             }
 
@@ -718,7 +717,7 @@ namespace AutoLoader
                     header.streamID, isDirect ? "d" : "i", numToRead, header.chunkSize);
             }
 
-            stream._AddMuxerOverheadBytes((UInt64)ALMuxedChunkHeaderSize);
+            stream._AddMuxerOverheadBytes(ALMuxedChunkHeaderSize);
             stream._AddRawBytesRead(header.chunkSize);
         }
 

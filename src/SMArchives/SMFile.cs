@@ -105,7 +105,7 @@ namespace SMArchives
         public long GetFileSize()
         {
             if (!fileAttr.ContainsKey(LengthKey))
-                return (long)-1;
+                return -1;
             return (long)fileAttr[LengthKey];
         }
 

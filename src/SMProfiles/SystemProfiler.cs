@@ -330,10 +330,9 @@ namespace SMProfiles
             List<String> otherDiskDrives = new List<String>();
             foreach (ManagementObject disk in _GetDiskDrives(true))
             {
-                ManagementObject otherDiskDrive = (ManagementObject)disk;
                 try
                 {
-                    String diskDriveID = (String)otherDiskDrive["DeviceID"];
+                    String diskDriveID = (String)disk["DeviceID"];
                     // Drive IDs are stored without the colon and in lower case, e.g. "C:" becomes
                     // "c". This list includes the system drive because _GetDiskDrives is called
                     // with true.
@@ -354,8 +353,7 @@ namespace SMProfiles
             String administratorsName = SMNativeUtilities.LocalizedNameForGroup("Administrators");
             foreach (ManagementObject admin in _GetUsersInGroup(administratorsName))
             {
-                ManagementObject adminObject = (ManagementObject)admin;
-                UserProfile profile = UserProfile.ProfileWithObject(adminObject, true);
+                UserProfile profile = UserProfile.ProfileWithObject(admin, true);
 
                 if (profile != null && !sids.Contains(profile.SID))
                 {
@@ -383,7 +381,7 @@ namespace SMProfiles
             {
                 // The cast to int throws if LogonType is stored as a non-DWORD value; a missing
                 // value defaults to 1.
-                int logonType = (int)logonKey.GetValue("LogonType", (Object)1);
+                int logonType = (int)logonKey.GetValue("LogonType", 1);
                 logonKey.Close();
 
                 // For LogonType 1, the built-in administrator is hidden when other accounts exist,
@@ -414,8 +412,7 @@ namespace SMProfiles
             String usersName = SMNativeUtilities.LocalizedNameForGroup("Users");
             foreach (ManagementObject user in _GetUsersInGroup(usersName))
             {
-                ManagementObject userObject = (ManagementObject)user;
-                UserProfile profile = UserProfile.ProfileWithObject(userObject, false);
+                UserProfile profile = UserProfile.ProfileWithObject(user, false);
 
                 if (profile != null && !sids.Contains(profile.SID))
                 {
@@ -660,14 +657,13 @@ namespace SMProfiles
             // hot-swap
             foreach (ManagementObject disk in _GetDiskDrives(false))
             {
-                ManagementObject diskDriveObject = (ManagementObject)disk;
                 try
                 {
-                    String diskDriveID = (String)diskDriveObject["DeviceID"];
-                    String volumeName = (String)diskDriveObject["VolumeName"];
+                    String diskDriveID = (String)disk["DeviceID"];
+                    String volumeName = (String)disk["VolumeName"];
                     // Used space is Size minus FreeSpace; a null Size or FreeSpace makes the
                     // unboxing throw, and the drive is then skipped through the catch below.
-                    ulong volumeSize = (UInt64)diskDriveObject["Size"] - (UInt64)diskDriveObject["FreeSpace"];
+                    ulong volumeSize = (UInt64)disk["Size"] - (UInt64)disk["FreeSpace"];
 
                     if (diskDriveID != null && volumeName != null)
                     {
@@ -912,7 +908,7 @@ namespace SMProfiles
             {
                 // A backed component is populated before its subcomponents, and containers are
                 // walked at any depth.
-                if (component is BackedComponent) ((BackedComponent)component).Populate(ref cancel);
+                if (component is BackedComponent) component.Populate(ref cancel);
 
                 List<Component> subcomponents = component.Subcomponents();
                 if (subcomponents != null) _RecursivePopulateBackedComponents(subcomponents, ref cancel);
@@ -936,9 +932,7 @@ namespace SMProfiles
         {
             using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
             {
-                bool result = identity.User.Value.Equals(sid);
-
-                return result;
+                return identity.User.Value.Equals(sid);
             }
         }
     }

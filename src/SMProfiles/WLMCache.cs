@@ -65,15 +65,13 @@ namespace SMProfiles
                 LinkedList<WLMessage> outList = new LinkedList<WLMessage>();
                 foreach (String folder in wlmEmailMap.Keys)
                 {
-                    foreach (WLMessage m in wlmEmailMap[folder])
+                    foreach (WLMessage message in wlmEmailMap[folder])
                     {
-                        WLMessage message = m;
                         outList.AddLast(message);
                     }
                 }
-                foreach (WLMessage m in orphanedMessages)
+                foreach (WLMessage message in orphanedMessages)
                 {
-                    WLMessage message = m;
                     outList.AddLast(message);
                 }
                 return outList;

@@ -184,8 +184,7 @@ namespace SMSlingShot
             try
             {
                 int incomingData = 0;
-                Rock rock = null;
-                rock = Rock.RockWithIncomingStream(stream, out incomingData);
+                Rock rock = Rock.RockWithIncomingStream(stream, out incomingData);
 
                 SMLogging.LogV(" < {0}", rock.GetType().ToString());
 

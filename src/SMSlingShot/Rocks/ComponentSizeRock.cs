@@ -88,8 +88,7 @@ namespace SMSlingShot.Rocks
                 // compute the size of this component
                 // Because the component is communicating the number of bytes to be sent,
                 // the size is expressed as an unsigned int
-                ulong compSize = 0;
-                compSize = SystemProfiler.PopulateComponent(comp);
+                ulong compSize = SystemProfiler.PopulateComponent(comp);
 
                 SMLogging.Log("Component size: {0}", compSize);
 
@@ -127,7 +126,7 @@ namespace SMSlingShot.Rocks
         private long _SendResultOnNETStream(System.IO.Stream stream, byte[] resultBytes)
         {
             try {
-                stream.Write(resultBytes, 0, (Int32)resultBytes.Length);
+                stream.Write(resultBytes, 0, resultBytes.Length);
             }
             catch (Exception e) {
                 SMLogging.Log("Failed to send component size result: {0}", e);

@@ -159,7 +159,7 @@ namespace SMSlingShot.Rocks
             try {
                 // The same 4-byte length prefix as on an ALStream
                 stream.Write(BitConverter.GetBytes((uint)resultBytes.Length), 0, 4);
-                stream.Write(resultBytes, 0, (Int32)resultBytes.Length);
+                stream.Write(resultBytes, 0, resultBytes.Length);
             }
             catch (Exception e) {
                 SMLogging.Log("Error sending result on .NET stream: {0}", e);
