@@ -67,7 +67,7 @@ namespace SMProfiles
 			new WindowsContactMapEntry("FormattedName", "Display Name")
 		};
 
-		public static WindowsContactMapEntry[] contactPostionEntryMap = new[] {
+		public static WindowsContactMapEntry[] contactPositionEntryMap = new[] {
 			new WindowsContactMapEntry("Company", "Company Name"),
 			new WindowsContactMapEntry("Department", "Department Name")
 		};
@@ -122,7 +122,7 @@ namespace SMProfiles
 		/// must be looked up in contactNameEntryMap directly.
 		/// </summary>
 		public static WindowsCollectionMap[] collectionMap = new[] {
-			new WindowsCollectionMap("PositionCollection", contactPostionEntryMap),
+			new WindowsCollectionMap("PositionCollection", contactPositionEntryMap),
 			new WindowsCollectionMap("PersonCollection", contactPersonEntryMap),
 			new WindowsCollectionMap("DateCollection", contactDateEntryMap),
 			new WindowsCollectionMap("EmailAddressCollection", contactEmailEntryMap),
